@@ -83,6 +83,24 @@ namespace TELLERA.Math.Cx
 
         private Dictionary<string, HandlesRef> m_DicUserFuncPointers;
 
+        /// <summary>
+        /// Creates the native engine and hands it GetErrorMessage as its error callback; m_hErrFun
+        /// keeps that delegate alive for as long as the engine may call it.
+        /// </summary>
+        public unsafe Translator()
+        {
+            m_DicUserFuncPointers = new Dictionary<string, HandlesRef>();
+            m_Equ = Module1.create();
+            DelErrorHandler errFun = new DelErrorHandler(GetErrorMessage);
+            m_hErrFun = GCHandle.Alloc(errFun);
+            Module1.setErrorHandler(m_Equ, Marshal.GetFunctionPointerForDelegate(errFun));
+        }
+
+        ~Translator()
+        {
+            Dispose(false);
+        }
+
         private void Destroy()
         {
             ReleaseNativeResources();

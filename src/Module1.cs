@@ -1,0 +1,24 @@
+using System;
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// The calls into the native engine EquTranslator (libEquTranslator.so, built from EquTranslator.cpp).
+/// </summary>
+internal static unsafe class Module1
+{
+    /// <summary>Allocates and constructs an engine.</summary>
+    [DllImport("EquTranslator", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern EquTranslator* create();
+
+    /// <summary>Runs the engine's destructor; its memory stays until delete.</summary>
+    [DllImport("EquTranslator", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern void ol(EquTranslator* equ);
+
+    /// <summary>Frees the engine's memory.</summary>
+    [DllImport("EquTranslator", CallingConvention = CallingConvention.Cdecl, EntryPoint = "release")]
+    internal static extern void delete(EquTranslator* equ);
+
+    /// <summary>Hands the engine the DelErrorHandler it calls on a formula error.</summary>
+    [DllImport("EquTranslator", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern void setErrorHandler(EquTranslator* equ, IntPtr errorHandler);
+}
