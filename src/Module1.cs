@@ -21,4 +21,8 @@ internal static unsafe class Module1
     /// <summary>Hands the engine the DelErrorHandler it calls on a formula error.</summary>
     [DllImport("EquTranslator", CallingConvention = CallingConvention.Cdecl)]
     internal static extern void setErrorHandler(EquTranslator* equ, IntPtr errorHandler);
+
+    /// <summary>Evaluates a formula.</summary>
+    [DllImport("EquTranslator", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern TELLERA.Math.Cx.TCALC calc(EquTranslator* equ, [MarshalAs(UnmanagedType.LPWStr)] string formula);
 }

@@ -101,6 +101,14 @@ namespace TELLERA.Math.Cx
             Dispose(false);
         }
 
+        /// <summary>
+        /// Evaluates formula; a formula error is thrown as TranslatorException by GetErrorMessage.
+        /// </summary>
+        public unsafe TCALC Calc(string formula)
+        {
+            return Module1.calc(m_Equ, formula);
+        }
+
         private void Destroy()
         {
             ReleaseNativeResources();

@@ -10,4 +10,42 @@ public class TranslatorTests
         translator.Dispose();
         translator.Dispose();
     }
+
+    [Fact]
+    public void CalcFollowsPrecedenceUnaryMinusAndImaginarySuffix()
+    {
+        using (Translator translator = new Translator())
+        {
+            TCALC product = translator.Calc("(1+2i)*(3-i)");
+            Assert.Equal(5, product.real);
+            Assert.Equal(5, product.imag);
+            TCALC quotient = translator.Calc("2/(1-i)");
+            Assert.Equal(1, quotient.real);
+            Assert.Equal(1, quotient.imag);
+            TCALC mixed = translator.Calc(" -1.5 + 2 * 0.25i - -i ");
+            Assert.Equal(-1.5, mixed.real);
+            Assert.Equal(1.5, mixed.imag);
+        }
+    }
+
+    [Fact]
+    public void FormulaErrorsCarryCodeAndPosition()
+    {
+        using (Translator translator = new Translator())
+        {
+            AssertError(translator, "", 1, "");
+            AssertError(translator, "1+*2", 1, "*2");
+            AssertError(translator, "(1+2", 2, "");
+            AssertError(translator, "2#3", 1, "#3");
+            Assert.Equal(3, translator.Calc("1+2").real);
+        }
+    }
+
+    private static void AssertError(Translator translator, string formula, int code, string position)
+    {
+        TranslatorException e = Assert.Throws<TranslatorException>(() => translator.Calc(formula));
+        Assert.Equal(code, e.GetErrorCode());
+        Assert.Equal(position, e.GetErrorPosition());
+        Assert.Equal(new[] { "Syntax error", "')' expected", "Unknown function" }[code - 1], e.Message);
+    }
 }
