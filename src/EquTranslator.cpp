@@ -4,6 +4,8 @@
 #include <complex>
 #include <string>
 #include <string_view>
+#include <utility>
+#include <vector>
 
 struct TCALC
 {
@@ -12,6 +14,7 @@ struct TCALC
 };
 
 typedef void (*ErrorHandler)(int errCode, const char16_t* message, const char16_t* errPosition);
+typedef TCALC (*UserFunction)(TCALC arg);
 typedef std::complex<double> Cx;
 
 // A formula error: its code and where in the formula it lies.
@@ -31,6 +34,9 @@ class EquTranslator
 {
 public:
     ErrorHandler onError = nullptr;
+
+    // Name pointers as the caller gave them; their buffers belong to the caller.
+    std::vector<std::pair<const char16_t*, UserFunction>> functions;
 
     TCALC Calc(const char16_t* formula)
     {
@@ -92,7 +98,7 @@ private:
         return value;
     }
 
-    // unary := '-' unary | number ['i'] | 'i' | '(' sum ')'
+    // unary := '-' unary | number ['i'] | 'i' | name '(' sum ')' | '(' sum ')'
     Cx Unary()
     {
         char16_t c = *Skip();
@@ -114,9 +120,19 @@ private:
             while (IsLetter(*p) || IsDigit(*p))
                 ++p;
             std::u16string_view text(name, p - name);
-            if (text == u"i")
-                return Cx(0, 1);
-            throw Fault{1, name};
+            if (*Skip() != u'(')
+            {
+                if (text == u"i")
+                    return Cx(0, 1);
+                throw Fault{1, name};
+            }
+            UserFunction fnc = Find(text);
+            if (fnc == nullptr)
+                throw Fault{3, name};
+            ++p;
+            Cx arg = Closed(Sum());
+            TCALC result = fnc(TCALC{arg.real(), arg.imag()});
+            return Cx(result.real, result.imag);
         }
         throw Fault{1, p};
     }
@@ -150,6 +166,16 @@ private:
         }
         return Cx(value, 0);
     }
+
+    UserFunction Find(std::u16string_view name) const
+    {
+        for (const auto& entry : functions)
+        {
+            if (name == entry.first)
+                return entry.second;
+        }
+        return nullptr;
+    }
 };
 
 extern "C"
@@ -161,6 +187,8 @@ extern "C"
     void release(EquTranslator* equ) { ::operator delete(equ); }
 
     void setErrorHandler(EquTranslator* equ, ErrorHandler errorHandler) { equ->onError = errorHandler; }
+
+    void addUserFunction(EquTranslator* equ, const char16_t* name, UserFunction fnc) { equ->functions.emplace_back(name, fnc); }
 
     TCALC calc(EquTranslator* equ, const char16_t* formula) { return equ->Calc(formula); }
 }

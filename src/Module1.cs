@@ -22,6 +22,10 @@ internal static unsafe class Module1
     [DllImport("EquTranslator", CallingConvention = CallingConvention.Cdecl)]
     internal static extern void setErrorHandler(EquTranslator* equ, IntPtr errorHandler);
 
+    /// <summary>Registers a UserFunction under a name; the engine keeps the name pointer as given.</summary>
+    [DllImport("EquTranslator", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern void addUserFunction(EquTranslator* equ, char* name, IntPtr fnc);
+
     /// <summary>Evaluates a formula.</summary>
     [DllImport("EquTranslator", CallingConvention = CallingConvention.Cdecl)]
     internal static extern TELLERA.Math.Cx.TCALC calc(EquTranslator* equ, [MarshalAs(UnmanagedType.LPWStr)] string formula);

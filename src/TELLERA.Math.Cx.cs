@@ -102,6 +102,19 @@ namespace TELLERA.Math.Cx
         }
 
         /// <summary>
+        /// Registers fnc under name, so that formulas can call it as name(expression). The name
+        /// buffer and the delegate handle stay with the translator until ReleaseNativeResources.
+        /// </summary>
+        public unsafe void AddUserFunction(string name, UserFunction fnc)
+        {
+            HandlesRef handles = new HandlesRef();
+            m_DicUserFuncPointers.Add(name, handles);
+            handles.fncHandle = GCHandle.Alloc(fnc);
+            handles.fncName = (char*)Marshal.StringToHGlobalUni(name);
+            Module1.addUserFunction(m_Equ, handles.fncName, Marshal.GetFunctionPointerForDelegate(fnc));
+        }
+
+        /// <summary>
         /// Evaluates formula; a formula error is thrown as TranslatorException by GetErrorMessage.
         /// </summary>
         public unsafe TCALC Calc(string formula)

@@ -7,6 +7,7 @@ public class TranslatorTests
     public void DisposeTwice()
     {
         Translator translator = new Translator();
+        translator.AddUserFunction("f", arg => arg);
         translator.Dispose();
         translator.Dispose();
     }
@@ -29,6 +30,19 @@ public class TranslatorTests
     }
 
     [Fact]
+    public void UserFunctionsNest()
+    {
+        using (Translator translator = new Translator())
+        {
+            translator.AddUserFunction("conj", arg => new TCALC { real = arg.real, imag = -arg.imag });
+            translator.AddUserFunction("twice", arg => new TCALC { real = 2 * arg.real, imag = 2 * arg.imag });
+            TCALC result = translator.Calc("twice(conj(3+4i)) + 1");
+            Assert.Equal(7, result.real);
+            Assert.Equal(-8, result.imag);
+        }
+    }
+
+    [Fact]
     public void FormulaErrorsCarryCodeAndPosition()
     {
         using (Translator translator = new Translator())
@@ -37,6 +51,7 @@ public class TranslatorTests
             AssertError(translator, "1+*2", 1, "*2");
             AssertError(translator, "(1+2", 2, "");
             AssertError(translator, "2#3", 1, "#3");
+            AssertError(translator, "1 + foo(1)", 3, "foo(1)");
             Assert.Equal(3, translator.Calc("1+2").real);
         }
     }
