@@ -1,3 +1,5 @@
+using System;
+using System.Threading;
 using TELLERA.Math.Cx;
 using Xunit;
 
@@ -10,6 +12,28 @@ public class TranslatorTests
         translator.AddUserFunction("f", arg => arg);
         translator.Dispose();
         translator.Dispose();
+    }
+
+    [Fact]
+    public void FinalizerFreesTheFunctionHandles()
+    {
+        WeakReference function = null;
+        // A thread of its own leaves no stale reference on this stack for Mono's conservative GC.
+        Thread thread = new Thread(() =>
+        {
+            int calls = 0;
+            UserFunction identity = arg => { calls++; return arg; };
+            new Translator().AddUserFunction("f", identity);
+            function = new WeakReference(identity);
+        });
+        thread.Start();
+        thread.Join();
+        for (int i = 0; i < 3; i++)
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+        }
+        Assert.False(function.IsAlive);
     }
 
     [Fact]
