@@ -21,6 +21,7 @@ public class TranslatorTests
         // A thread of its own leaves no stale reference on this stack for Mono's conservative GC.
         Thread thread = new Thread(() =>
         {
+            // Capturing calls makes a delegate of its own; one that captures nothing is cached.
             int calls = 0;
             UserFunction identity = arg => { calls++; return arg; };
             new Translator().AddUserFunction("f", identity);
