@@ -207,7 +207,7 @@ namespace TELLERA.Math.Cx
 
     }
 }
-namespace b
+namespace CrtImplementationDetails
 {
     /// <summary>
     /// Keeps handlers on a stack guarded by one lock and runs them on domain unload or process
@@ -511,7 +511,7 @@ internal struct _s__ThrowInfo
     private int storage;
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     [NativeCppClass]
