@@ -1,4 +1,4 @@
-// The native engine behind Module1: reads and evaluates a formula of complex numbers in one pass.
+// The native engine behind NativeMethods: reads and evaluates a formula of complex numbers in one pass.
 // Strings are UTF-16 (char16_t), as the managed side marshals them.
 #include <charconv>
 #include <complex>
@@ -182,7 +182,7 @@ extern "C"
 {
     EquTranslator* create() { return new EquTranslator(); }
 
-    void ol(EquTranslator* equ) { equ->~EquTranslator(); }
+    void destruct(EquTranslator* equ) { equ->~EquTranslator(); }
 
     void release(EquTranslator* equ) { ::operator delete(equ); }
 

@@ -90,10 +90,10 @@ namespace TELLERA.Math.Cx
         public unsafe Translator()
         {
             m_DicUserFuncPointers = new Dictionary<string, HandlesRef>();
-            m_Equ = Module1.create();
+            m_Equ = NativeMethods.create();
             DelErrorHandler errFun = new DelErrorHandler(GetErrorMessage);
             m_hErrFun = GCHandle.Alloc(errFun);
-            Module1.setErrorHandler(m_Equ, Marshal.GetFunctionPointerForDelegate(errFun));
+            NativeMethods.setErrorHandler(m_Equ, Marshal.GetFunctionPointerForDelegate(errFun));
         }
 
         ~Translator()
@@ -111,7 +111,7 @@ namespace TELLERA.Math.Cx
             m_DicUserFuncPointers.Add(name, handles);
             handles.fncHandle = GCHandle.Alloc(fnc);
             handles.fncName = (char*)Marshal.StringToHGlobalUni(name);
-            Module1.addUserFunction(m_Equ, handles.fncName, Marshal.GetFunctionPointerForDelegate(fnc));
+            NativeMethods.addUserFunction(m_Equ, handles.fncName, Marshal.GetFunctionPointerForDelegate(fnc));
         }
 
         /// <summary>
@@ -119,7 +119,7 @@ namespace TELLERA.Math.Cx
         /// </summary>
         public unsafe TCALC Calc(string formula)
         {
-            return Module1.calc(m_Equ, formula);
+            return NativeMethods.calc(m_Equ, formula);
         }
 
         private void Destroy()
@@ -142,10 +142,10 @@ namespace TELLERA.Math.Cx
             EquTranslator* equ = m_Equ;
             if (equ != null)
             {
-                // The engine is handed to Module1.ol before Module1.delete frees it, and the
-                // pointer is set to null afterwards so a repeated release skips this block.
-                Module1.ol(equ);
-                Module1.delete(equ);
+                // The engine is handed to NativeMethods.destruct before NativeMethods.delete frees
+                // it, and the pointer is set to null afterwards so a repeated release skips this block.
+                NativeMethods.destruct(equ);
+                NativeMethods.delete(equ);
                 m_Equ = null;
             }
             if (m_DicUserFuncPointers.Count > 0)

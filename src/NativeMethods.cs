@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 /// <summary>
 /// The calls into the native engine EquTranslator (libEquTranslator.so, built from EquTranslator.cpp).
 /// </summary>
-internal static unsafe class Module1
+internal static unsafe class NativeMethods
 {
     /// <summary>Allocates and constructs an engine.</summary>
     [DllImport("EquTranslator", CallingConvention = CallingConvention.Cdecl)]
@@ -12,7 +12,7 @@ internal static unsafe class Module1
 
     /// <summary>Runs the engine's destructor; its memory stays until delete.</summary>
     [DllImport("EquTranslator", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern void ol(EquTranslator* equ);
+    internal static extern void destruct(EquTranslator* equ);
 
     /// <summary>Frees the engine's memory.</summary>
     [DllImport("EquTranslator", CallingConvention = CallingConvention.Cdecl, EntryPoint = "release")]
