@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections;
-using System.Xml.Serialization;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Runtime.CompilerServices;
@@ -139,13 +138,12 @@ namespace TELLERA.Math.Cx
             {
                 m_hErrFun.Free();
             }
-            EquTranslator* equ = m_Equ;
-            if (equ != null)
+            if (m_Equ != null)
             {
                 // The engine is handed to NativeMethods.destruct before NativeMethods.delete frees
                 // it, and the pointer is set to null afterwards so a repeated release skips this block.
-                NativeMethods.destruct(equ);
-                NativeMethods.delete(equ);
+                NativeMethods.destruct(m_Equ);
+                NativeMethods.delete(m_Equ);
                 m_Equ = null;
             }
             if (m_DicUserFuncPointers.Count > 0)
