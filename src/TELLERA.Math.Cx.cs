@@ -6,7 +6,6 @@ using System.Security;
 using System.Runtime.CompilerServices;
 using System.Runtime.ConstrainedExecution;
 using System.Threading;
-using System.Runtime.ExceptionServices;
 
 namespace TELLERA.Math.Cx
 {
@@ -180,8 +179,7 @@ namespace TELLERA.Math.Cx
         /// <summary>
         /// Both branches end in ReleaseNativeResources, since Destroy only forwards to it.
         /// </summary>
-        [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
@@ -592,7 +590,6 @@ namespace std
         private long storage;
 
         [StructLayout(LayoutKind.Sequential, Size = 8)]
-        [CLSCompliant(false)]
         [NativeCppClass]
         public struct id
         {
