@@ -222,7 +222,6 @@ namespace CrtImplementationDetails
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                RuntimeHelpers.PrepareConstrainedRegions();
                 Monitor.Enter(@lock, ref lockTaken);
                 // The handler is prepared while the lock is held, so it can run later without
                 // preparation during shutdown.
@@ -263,7 +262,6 @@ namespace CrtImplementationDetails
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                RuntimeHelpers.PrepareConstrainedRegions();
                 Monitor.Enter(@lock, ref lockTaken);
                 // The lock stays held while each handler runs, so AddHandler calls made during
                 // unload wait until every handler has finished.
